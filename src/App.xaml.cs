@@ -32,8 +32,7 @@ namespace ObnoRo
 				return;
 			}
 
-			// The file name is the title plus ".exe." including the trailing dot.
-			AppFileName = appTitle.Title + ".exe.";
+			AppFileName = appTitle.Title + ".exe";
 
 			SetDefaultCulture();
 		}

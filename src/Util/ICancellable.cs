@@ -1,0 +1,7 @@
+namespace ObnoRo.Util
+{
+	public interface ICancellable
+	{
+		void Cancel();
+	}
+}

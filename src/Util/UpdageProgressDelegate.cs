@@ -1,0 +1,4 @@
+namespace ObnoRo.Util
+{
+	public delegate void UpdageProgressDelegate(ProgressUpdateMessage msg, VerbosityLevelEnum verbosity);
+}
