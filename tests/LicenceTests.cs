@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.IO;
 using ObnoRo.TA;
 using ObnoRo.Util;
 using ObnoRo.VersionManager;
@@ -41,6 +41,17 @@ namespace ObnoRo.Tests
 				"TalrodexSOLVER3-pro", out directories));
 			Assert.Null(directories);
 			Assert.False(LicenceOperations.IsProductRegistered(LicenceOperations.FindProductByCode("TalrodexSOLVER3-pro"), out _, out _));
+		}
+
+		[Fact]
+		public void InstallationIsRecognisedByItsProductDetailsFile()
+		{
+			string directory = TestEnvironment.NewDirectory();
+			Assert.Null(LicenceOperations.GetLocalProductBasedOnTurboActivate(directory));
+
+			var edge = LicenceOperations.FindProductByCode("TalrodexSOLVER3-edge");
+			File.WriteAllBytes(Path.Combine(directory, "TurboActivate.dat"), edge.TurboActivate);
+			Assert.Same(edge, LicenceOperations.GetLocalProductBasedOnTurboActivate(directory));
 		}
 	}
 }
