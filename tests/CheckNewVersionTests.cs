@@ -51,5 +51,25 @@ namespace ObnoRo.Tests
 			var unreachable = CheckIfNewVersionAvailable(InstallFreeProduct("exe v1"));
 			Assert.Equal(CheckResultEnum.ErrorRetrievingInfo, unreachable.Result);
 		}
+
+		[Fact]
+		public void UnwritableWorkingFolderGivesAnErrorResult()
+		{
+			string previous = Directory.GetCurrentDirectory();
+			string folder = TestEnvironment.NewDirectory();
+			// A folder in the place of the debug file makes writing it fail.
+			Directory.CreateDirectory(Path.Combine(folder, "debug_text.txt"));
+			Directory.SetCurrentDirectory(folder);
+			try
+			{
+				TestEnvironment.UseUnreachableHosting();
+				var result = CheckIfNewVersionAvailable(InstallFreeProduct("exe v1"));
+				Assert.Equal(CheckResultEnum.ErrorRetrievingInfo, result.Result);
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(previous);
+			}
+		}
 	}
 }

@@ -1,3 +1,9 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using ObnoRo.Util;
 using ObnoRo.VersionManager;
 using Xunit;
 
@@ -31,6 +37,32 @@ namespace ObnoRo.Tests
 			{
 				hosting.Put("Updater/files.txt", hosting.PutFile("Updater", "ObnoRo.exe.version", "99.0.0") + "\n");
 				Assert.Throws<InternalUpdaterException>(() => new SelfUpdateHandler().CheckForNewUpdaterVersion());
+			}
+		}
+
+		[Fact]
+		public void CancelEndsTheUpdaterDownloadDespiteRetries()
+		{
+			// The connection waits in the listener's backlog and is never answered.
+			var silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			try
+			{
+				var downloader = new Downloader();
+				string url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/Updater/ObnoRo.exe";
+				string file = Path.Combine(TestEnvironment.NewDirectory(), "ObnoRo.exe");
+				// The retries that SelfUpdateHandler asks for.
+				var download = Task.Run(() => downloader.DownloadFile(url, file, "Updater", 5, 500));
+				Thread.Sleep(500);
+
+				downloader.Cancel();
+
+				Assert.Same(download, Task.WhenAny(download, Task.Delay(5000)).Result);
+				Assert.IsType<DownloadFailedException>(download.Exception.InnerException);
+			}
+			finally
+			{
+				silent.Stop();
 			}
 		}
 	}

@@ -185,7 +185,14 @@ namespace ObnoRo.Pages
             public void Perform()
             {
                 foreach(var op in Operations)
+                {
+                    if (Cancelled)
+                    {
+                        OnUpdateProgress("Operation cancelled by user.");
+                        return;
+                    }
                     Perform(op);
+                }
             }
 
             /// <summary>
@@ -287,6 +294,11 @@ namespace ObnoRo.Pages
                     complexHandler.Perform();
                     _currentHandler = migrationHandler;
                     migrationHandler.Perform();
+                }
+                catch (Exception ex)
+                {
+                    // An exception left on this thread would end the whole application.
+                    logger.Log("Unexpected error: " + ex.Message, VerbosityLevelEnum.Normal);
                 }
                 finally
                 {

@@ -13,6 +13,7 @@ namespace ObnoRo.Util
 
 		public event UpdageProgressDelegate UpdateProgress;
 		private WebClientWithProgress _currentClient = null;
+		private bool _cancelled = false;
 
 		private void OnUpdateProgress(ProgressUpdateMessage msg, VerbosityLevelEnum verbosity = VerbosityLevelEnum.Normal)
 		{
@@ -57,6 +58,7 @@ namespace ObnoRo.Util
 			if (!Uri.TryCreate(link, UriKind.Absolute, out uri))
 				throw new VersionManager.InvalidURLException();
 
+			_cancelled = false;
 			// Each attempt builds a fresh client, so Cancel always reaches the attempt in
 			// progress.
 			Action tryDownload = () =>
@@ -81,7 +83,8 @@ namespace ObnoRo.Util
 						tryDownload();
 						return;
 					}
-					catch (Exception)
+					// A cancelled attempt is not retried.
+					catch (Exception) when (!_cancelled)
 					{
 						Thread.Sleep(retryTimeout);
 					}
@@ -102,6 +105,7 @@ namespace ObnoRo.Util
 		{
 			lock (this)
 			{
+				_cancelled = true;
 				if (_currentClient != null)
 					_currentClient.CancelCurrentDownload();
 			}

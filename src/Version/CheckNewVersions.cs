@@ -53,9 +53,9 @@ namespace ObnoRo.Version
 
 			var actualProduct = LicenceOperations.FindProductByCode(installedProduct.Code);
 
-			if (actualProduct != null) File.AppendAllText("debug_text.txt", "actualProduct: " + actualProduct + Environment.NewLine);
-
 			try {
+				if (actualProduct != null) File.AppendAllText("debug_text.txt", "actualProduct: " + actualProduct + Environment.NewLine);
+
 				// If the installed code matches no known product, null is passed on, and any
 				// resulting exception becomes an error result.
 				var productDirectories = ListDirectories(ProductsUtil.GetProducts(downloader), actualProduct);

@@ -112,8 +112,7 @@ namespace ObnoRo.VersionManager
         return true;
       }
       
-      directories = productsList[product.Code];
-      return true;
+      return productsList.TryGetValue(product.Code, out directories);
     }
 
     protected override void PerformUnsafe()

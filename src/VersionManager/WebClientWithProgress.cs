@@ -96,6 +96,9 @@ namespace ObnoRo.VersionManager
     private void Client_DownloadCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
     {
       _completed = true;
+      // A failed or cancelled download is reported by the exception that its caller throws.
+      if (e.Cancelled || e.Error != null)
+        return;
       if (downloadTotalSize > 0)
       { 
         OnUpdateProgress(ProgressUpdateMessage.Overwrite(_title + " Completed " + FileSizeUtil.HumanReadableSizeWords(downloadTotalSize) + "."));
