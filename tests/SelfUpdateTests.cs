@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using ObnoRo.Util;
 using ObnoRo.VersionManager;
@@ -41,9 +40,9 @@ namespace ObnoRo.Tests
 		}
 
 		[Fact]
-		public void CancelEndsTheUpdaterDownloadDespiteRetries()
+		public async Task CancelEndsTheUpdaterDownloadDespiteRetries()
 		{
-			// The connection waits in the listener's backlog and is never answered.
+			// The connection is accepted and never answered.
 			var silent = new TcpListener(IPAddress.Loopback, 0);
 			silent.Start();
 			try
@@ -53,12 +52,13 @@ namespace ObnoRo.Tests
 				string file = Path.Combine(TestEnvironment.NewDirectory(), "ObnoRo.exe");
 				// The retries that SelfUpdateHandler asks for.
 				var download = Task.Run(() => downloader.DownloadFile(url, file, "Updater", 5, 500));
-				Thread.Sleep(500);
+				using (await silent.AcceptTcpClientAsync())
+				{
+					downloader.Cancel();
 
-				downloader.Cancel();
-
-				Assert.Same(download, Task.WhenAny(download, Task.Delay(5000)).Result);
-				Assert.IsType<DownloadFailedException>(download.Exception.InnerException);
+					Assert.Same(download, await Task.WhenAny(download, Task.Delay(5000)));
+					Assert.IsType<DownloadFailedException>(download.Exception.InnerException);
+				}
 			}
 			finally
 			{
