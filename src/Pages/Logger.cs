@@ -30,7 +30,7 @@ namespace ObnoRo.Pages
 
 			// Text box changes must run on the UI thread; Invoke waits until they finish.
 			this.Invoke(
-			(Action) (() =>
+			(() =>
 			{
 				var text = LogBlock.Text;
 				var message = msg.Msg;

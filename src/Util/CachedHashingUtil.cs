@@ -22,8 +22,7 @@ namespace ObnoRo.Util
         {
           throw new Exception("Cached file entry should have 4 items.");
         }
-        var entry = new CacheEntry() { Sha1 = lines[0], ModificationTimestamp = Int64.Parse(lines[1]), CreationTimestamp = Int64.Parse(lines[2]), Size = Int64.Parse(lines[3]) };
-        return entry;
+        return new CacheEntry() { Sha1 = lines[0], ModificationTimestamp = Int64.Parse(lines[1]), CreationTimestamp = Int64.Parse(lines[2]), Size = Int64.Parse(lines[3]) };
       }
       public void Save(string path)
       {

@@ -34,7 +34,7 @@ namespace ObnoRo.Version
 		{
 			// Progress messages are discarded; null means the listing failed.
 			if (ComplexUpdateHandler.TryListDirectories(productsList, product, out List<string> products,
-				new UpdageProgressDelegate((msg, verbosity) => { })))
+				(msg, verbosity) => { }))
 				return products;
 			
 			return null;

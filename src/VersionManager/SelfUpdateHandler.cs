@@ -94,8 +94,7 @@ namespace ObnoRo.VersionManager
 
     public static string GetLocalUpdaterVersion()
     {
-      FileVersionInfo AssemblyInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-      return AssemblyInfo.ProductVersion;
+      return FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
     }
 
     public string GetUpdaterPathAfterUpdate()
@@ -115,7 +114,7 @@ namespace ObnoRo.VersionManager
       {
         if (x is DownloadFailedException)
         {
-          strings.Add(((DownloadFailedException)x).Message);
+          strings.Add(x.Message);
         }
         else if (x is System.Net.WebException)
         {
