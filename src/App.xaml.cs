@@ -208,7 +208,7 @@ namespace ObnoRo
 	    /// timeout "Error: Timeout" is printed and the task is left running.
 	    /// </summary>
 	    private static void DoCheckNewVersion(string path) {
-		    var thread = Task.Run(() => {
+		    var task = Task.Run(() => {
 			    try {
 			    var result = CheckNewVersions.CheckIfNewVersionAvailable(path);
 			    switch (result.Result) {
@@ -229,7 +229,7 @@ namespace ObnoRo
 			    }
 		    });
 
-		    bool done = thread.Wait(1000);
+		    bool done = task.Wait(1000);
 
 		    if (!done) {
 			    Console.WriteLine("Error: Timeout");
@@ -290,13 +290,13 @@ namespace ObnoRo
 		{
 			// GetTempFileName creates an empty uniquely named file, which the copy then overwrites
 			// with the exe.
-			string tempDir = Path.GetTempFileName();
-			File.Copy(exeToRun, tempDir, true);
-			if (!File.Exists(tempDir)) {
+			string tempFile = Path.GetTempFileName();
+			File.Copy(exeToRun, tempFile, true);
+			if (!File.Exists(tempFile)) {
 				MessageBox.Show("Updater wasn't able to start due to inability to write to temp folder.", "Failure");
 				return null;
 			}
-			return ExecuteProcess(tempDir, argument);
+			return ExecuteProcess(tempFile, argument);
 		}
 
 		/// <summary>

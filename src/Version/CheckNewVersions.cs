@@ -33,9 +33,9 @@ namespace ObnoRo.Version
 		public static List<string> ListDirectories(Dictionary<string, List<string>> productsList, Product product)
 		{
 			// Progress messages are discarded; null means the listing failed.
-			if (ComplexUpdateHandler.TryListDirectories(productsList, product, out List<string> products,
+			if (ComplexUpdateHandler.TryListDirectories(productsList, product, out List<string> directories,
 				(msg, verbosity) => { }))
-				return products;
+				return directories;
 			
 			return null;
 		}

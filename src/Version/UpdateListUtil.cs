@@ -25,15 +25,15 @@ namespace ObnoRo.Version
 		}
 
 		public List<ProductUpdateEntry> ListUpdates(List<string> productDirectories) {
-			var products = new List<ProductUpdateEntry>();
+			var updates = new List<ProductUpdateEntry>();
 
 			foreach (var productDir in productDirectories) {
 				// ToArray forces the lazy download and comparison for each directory now, so
 				// failures surface inside this call.
-				products.AddRange(GetProductUpdates(productDir).ToArray());
+				updates.AddRange(GetProductUpdates(productDir).ToArray());
 			}
 
-			return products;
+			return updates;
 		}
 
 		private IEnumerable<ProductUpdateEntry> GetProductUpdates(string productDir) {
