@@ -45,7 +45,7 @@ namespace ObnoRo.Pages
             logger = new Logger(Dispatcher, LogScroll, LogBlock);
             // Must be created before InstallDir is assigned, because the InstallDir setter writes
             // through to _config.
-            _config = new Configuration.Configuration($"ObnoRo_{product.Code}", product.DefaultDirectory);
+            _config = Configuration.Configuration.CreateForProduct(product);
             InstallDir = directory ?? _config.InstallDirectory;
             // Defaults to on: only a stored value equal to "False" (case-sensitive) turns it off,
             // and a missing setting keeps it on.
